@@ -33,9 +33,10 @@ namespace JalmeRex
         /// </summary>
         public static string Full(string path) { var full = Path.GetFullPath(path); if (full.StartsWith(@"\\?\UNC\", StringComparison.OrdinalIgnoreCase)) full = @"\\" + full.Substring(8); else if (full.StartsWith(@"\\?\", StringComparison.Ordinal)) full = full.Substring(4); return full.TrimEnd(Path.DirectorySeparatorChar); }
         /// <summary>
-        /// For example, \\srv\share becomes \\?\UNC\srv\share, and C:\x becomes \\?\C:\x.
+        /// For example, \\srv\share becomes \\?\UNC\srv\share, and C:\x becomes \\?\C:\x. Where the
+        /// separator is not \ (Mono on Linux) there is no such prefix, and the full path is used as it is.
         /// </summary>
-        public static string IO(string path) { var full = Full(path); return full.StartsWith(@"\\", StringComparison.Ordinal) ? @"\\?\UNC\" + full.Substring(2) : @"\\?\" + full; }
+        public static string IO(string path) { var full = Full(path); if (Path.DirectorySeparatorChar != '\\') return full; return full.StartsWith(@"\\", StringComparison.Ordinal) ? @"\\?\UNC\" + full.Substring(2) : @"\\?\" + full; }
         public static void NoLinks(string path)
         {
             string full = Path.GetFullPath(path);
@@ -78,7 +79,7 @@ namespace JalmeRex
     }
     internal static class Downloader
     {
-        private static readonly string[] Hosts = { "files.example", "mirror.example" };
+        private static readonly string[] Hosts = { "audit.vendor.example", "mirror.vendor.example" };
         internal static void ValidateHeaders(HttpStatusCode status, long contentLength, string encoding, long expected)
         {
             // A ContentLength of -1 means the header was absent, which is allowed here because
@@ -149,7 +150,7 @@ namespace JalmeRex
                         token.ThrowIfCancellationRequested();
                         // Downloading fills 0–70 % of the bar. For example, with 100 MiB of a 200
                         // MiB payload done, the bar shows 35.
-                        try { await DownloadPart(address, partFile, part, token, bytes => { if (progress != null) progress.Report(new InstallProgress((int)(((downloaded + bytes) * 70) / InstallerConfig.PayloadSize), "Téléchargement du logiciel · " + ((downloaded + bytes) / 1048576.0).ToString("0.0") + " / " + (InstallerConfig.PayloadSize / 1048576.0).ToString("0.0") + " Mo")); }).ConfigureAwait(false); ok = true; break; }
+                        try { await DownloadPart(address, partFile, part, token, bytes => { if (progress != null) progress.Report(new InstallProgress((int)(((downloaded + bytes) * 70) / InstallerConfig.ZipSize), "Téléchargement du logiciel · " + ((downloaded + bytes) / 1048576.0).ToString("0.0") + " / " + (InstallerConfig.ZipSize / 1048576.0).ToString("0.0") + " Mo")); }).ConfigureAwait(false); ok = true; break; }
                         catch (OperationCanceledException) { throw; }
                         catch (Exception ex) { if (!(ex is IOException || ex is InvalidDataException || ex is WebException || ex is TimeoutException)) throw; last = ex; }
                     }
@@ -160,7 +161,7 @@ namespace JalmeRex
                 }
             }
             // The joined file is verified again as a whole before it is returned.
-            token.ThrowIfCancellationRequested(); if (progress != null) progress.Report(new InstallProgress(72, "Vérification de l'archive complète…")); Guard.Verify(combined, InstallerConfig.PayloadSize, InstallerConfig.PayloadSha256); return combined;
+            token.ThrowIfCancellationRequested(); if (progress != null) progress.Report(new InstallProgress(72, "Vérification de l'archive complète…")); Guard.Verify(combined, InstallerConfig.ZipSize, InstallerConfig.ZipSha256); return combined;
         }
     }
 }

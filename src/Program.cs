@@ -18,15 +18,19 @@ namespace JalmeRex {
       // refused.
       if(args.Length==1 && args[0]=="--uninstall") return Uninstall();
       if(args.Length!=0) throw new InvalidOperationException("Cette application se lance sans paramètres.");
-      // The name carries the user's SID, and Uninstall uses the same name, so installing and
+      // The name carries the user's SID (see UserId), and Uninstall uses the same name, so installing and
       // uninstalling cannot overlap for one user.
-      bool created; using(Mutex mutex=new Mutex(true,@"Local\GalbeNorInstaller-"+WindowsIdentity.GetCurrent().User.Value,out created)) {
+      bool created; using(Mutex mutex=new Mutex(true,@"Local\GalbeNorInstaller-"+UserId(),out created)) {
         if(!created){ MessageBox.Show("Un installateur GalbeNor est déjà ouvert.","GalbeNor",MessageBoxButtons.OK,MessageBoxIcon.Information); return 1; }
         try{ Application.Run(new SetupForm()); } finally{ mutex.ReleaseMutex(); }
       }
       return 0;
     } catch(Exception ex){ MessageBox.Show(ex.Message,"GalbeNor — installation",MessageBoxButtons.OK,MessageBoxIcon.Error); return 1; }
   }
+  /// <summary>
+  /// The user's SID, or under Mono, which lacks WindowsIdentity.User, the user's name.
+  /// </summary>
+  static string UserId(){ try{ return WindowsIdentity.GetCurrent().User.Value; } catch(NotImplementedException){ return Environment.UserName; } }
   /// <summary>
   /// Runs in two phases. The installed Uninstall.exe copies itself to a fresh temp folder, starts
   /// that copy and exits, so the install folder is not held by a running executable.
@@ -43,7 +47,7 @@ namespace JalmeRex {
     // The second phase runs only from a temp copy named Uninstall.exe inside a
     // "GalbeNor-uninstall-" folder whose hash matches the installed file.
     string helperDirectory=System.IO.Path.GetDirectoryName(current); Guard.Within(current,System.IO.Path.GetTempPath()); if(System.IO.Path.GetFileName(current)!="Uninstall.exe"||!System.IO.Path.GetFileName(helperDirectory).StartsWith("GalbeNor-uninstall-",StringComparison.Ordinal)||!System.IO.File.Exists(installed)||Guard.Sha256(current)!=Guard.Sha256(installed)) throw new System.IO.IOException("Lancez la désinstallation depuis les applications Windows ou le dossier GalbeNor.");
-    bool created; using(Mutex mutex=new Mutex(true,@"Local\GalbeNorInstaller-"+WindowsIdentity.GetCurrent().User.Value,out created)){
+    bool created; using(Mutex mutex=new Mutex(true,@"Local\GalbeNorInstaller-"+UserId(),out created)){
       if(!created) throw new System.IO.IOException("Une installation ou désinstallation est déjà ouverte.");
       try{
         // No is the default button, so pressing Enter does not uninstall.
