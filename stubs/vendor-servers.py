@@ -7,7 +7,7 @@ names to 127.0.0.1 in /etc/hosts. Then serves FOLDER over HTTPS on 127.0.0.1:443
 the subfolder named by its Host header, so a part can be missing on one server and present on the
 other.
 """
-import functools, http.server, os, ssl, subprocess, sys
+import http.server, os, ssl, subprocess, sys
 
 NAMES = ("audit.vendor.example", "mirror.vendor.example")
 CERT = "/usr/local/share/ca-certificates/vendor-example-stand-in.crt"
@@ -36,7 +36,7 @@ class PerHost(http.server.SimpleHTTPRequestHandler):
 
 
 root = os.path.abspath(sys.argv[1])
-server = http.server.ThreadingHTTPServer(("127.0.0.1", 443), functools.partial(PerHost, directory=root))
+server = http.server.ThreadingHTTPServer(("127.0.0.1", 443), PerHost)
 context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
 context.load_cert_chain(CERT, KEY)
 server.socket = context.wrap_socket(server.socket, server_side=True)
