@@ -94,8 +94,8 @@ namespace JalmeRex {
   }
   /// <summary>
   /// While running, closing is blocked. A Yes answer only cancels, and the form stays open until
-  /// the handler returns.
+  /// the handler returns. The run may end while the box is open, leaving nothing to cancel.
   /// </summary>
-  void OnSetupClosing(object sender, FormClosingEventArgs e){ if(!running) return; e.Cancel=true; if(MessageBox.Show("Annuler le téléchargement ou l'installation en cours ?","GalbeNor",MessageBoxButtons.YesNo,MessageBoxIcon.Question)==DialogResult.Yes) cancellation.Cancel(); }
+  void OnSetupClosing(object sender, FormClosingEventArgs e){ if(!running) return; e.Cancel=true; if(MessageBox.Show("Annuler le téléchargement ou l'installation en cours ?","GalbeNor",MessageBoxButtons.YesNo,MessageBoxIcon.Question)==DialogResult.Yes) cancellation?.Cancel(); }
  }
 }
