@@ -17,7 +17,7 @@ namespace JalmeRex {
     // DeleteCreatedTree needs to remove them.
     string parent=Path.GetDirectoryName(Guard.Full(target)), id=Guid.NewGuid().ToString("N");
     string fresh=Path.Combine(parent,"GalbeNor-new-"+id), backup=Path.Combine(parent,"GalbeNor-old-"+id); bool moved=false;
-    Guard.NoLinks(parent); Directory.CreateDirectory(Guard.IO(parent)); Directory.CreateDirectory(Guard.IO(fresh));
+    Directory.CreateDirectory(Guard.IO(fresh));
     try{
       using(ZipArchive archive=ZipFile.OpenRead(Guard.IO(zip))){
         int done=0;
