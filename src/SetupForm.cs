@@ -50,12 +50,12 @@ namespace JalmeRex {
     status.Text=Directory.Exists(target)?"Une installation est présente. Elle sera sauvegardée avant mise à jour.":"Prêt à télécharger "+(InstallerConfig.ZipSize/1048576.0).ToString("0.0")+" Mo.";
     status.Location=new Point(36,326); status.Size=new Size(590,42); status.ForeColor=Color.FromArgb(67,91,124); Controls.Add(status);
     progress.Location=new Point(36,374); progress.Size=new Size(588,11); progress.Minimum=0; progress.Maximum=100; Controls.Add(progress);
-    install.Text=Directory.Exists(target)?"Mettre à jour":"Installer"; install.Location=new Point(420,413); install.Size=new Size(204,45); install.FlatStyle=FlatStyle.Flat; install.FlatAppearance.BorderSize=0; install.BackColor=Color.FromArgb(37,99,235); install.ForeColor=Color.White; install.Font=new Font("Segoe UI",11F,FontStyle.Bold); install.Click += new EventHandler(StartInstall); Controls.Add(install);
+    install.Text=Directory.Exists(target)?"Mettre à jour":"Installer"; install.Location=new Point(420,413); install.Size=new Size(204,45); install.FlatStyle=FlatStyle.Flat; install.FlatAppearance.BorderSize=0; install.BackColor=Color.FromArgb(37,99,235); install.ForeColor=Color.White; install.Font=new Font("Segoe UI",11F,FontStyle.Bold); install.Click += StartInstall; Controls.Add(install);
     // While running, this button only requests cancellation. The handler then finishes and
     // restores the form.
     cancel.Text="Annuler"; cancel.Location=new Point(286,413); cancel.Size=new Size(120,45); cancel.FlatStyle=FlatStyle.Flat; cancel.FlatAppearance.BorderColor=Color.FromArgb(213,224,240); cancel.Click += delegate{ if(running) cancellation.Cancel(); else Close(); }; Controls.Add(cancel);
     Label path=new Label{Text="Dossier : "+target,Location=new Point(36,471),Size=new Size(588,19),Font=new Font("Segoe UI",8F),ForeColor=Color.FromArgb(104,121,145),AutoEllipsis=true}; Controls.Add(path);
-    FormClosing += new FormClosingEventHandler(OnSetupClosing);
+    FormClosing += OnSetupClosing;
   }
   /// <summary>
   /// This is an async void event handler, so every exception must be caught here. An escaped one
