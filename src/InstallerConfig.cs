@@ -1,7 +1,7 @@
 namespace JalmeRex {
  /// <summary>
- /// Version appears again in the SetupForm subtitle and in every part URL, so all of them must
- /// change together.
+ /// Version appears again in every part URL, so those must change with it. The SetupForm subtitle
+ /// and the download's user agent read it from here.
  /// </summary>
  static class InstallerConfig {
   public const string Version="1.4.2";

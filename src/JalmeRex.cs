@@ -110,7 +110,7 @@ namespace JalmeRex
         {
             // Redirects are not followed, so a download cannot leave the validated host, and any
             // non-200 status then fails ValidateHeaders.
-            Uri uri = ValidateUrl(address); var request = (HttpWebRequest)WebRequest.Create(uri); request.Method = "GET"; request.AllowAutoRedirect = false; request.AutomaticDecompression = DecompressionMethods.None; request.UserAgent = "GalbeNorSetup/1.4.2"; request.Timeout = 30000; request.ReadWriteTimeout = 30000;
+            Uri uri = ValidateUrl(address); var request = (HttpWebRequest)WebRequest.Create(uri); request.Method = "GET"; request.AllowAutoRedirect = false; request.AutomaticDecompression = DecompressionMethods.None; request.UserAgent = "GalbeNorSetup/" + InstallerConfig.Version; request.Timeout = 30000; request.ReadWriteTimeout = 30000;
             using (var timeout = CancellationTokenSource.CreateLinkedTokenSource(outer))
             {
                 timeout.CancelAfter(TimeSpan.FromMinutes(3));

@@ -37,7 +37,7 @@ namespace JalmeRex {
     Label title=new Label{ Text="GalbeNor", Location=new Point(132,29),
      Size=new Size(480,44), Font=new Font("Segoe UI",25F,FontStyle.Bold), ForeColor=Color.FromArgb(26,46,78) };
     Controls.Add(title);
-    Label subtitle=new Label{ Text="Installation Windows · version 1.4.2",
+    Label subtitle=new Label{ Text="Installation Windows · version "+InstallerConfig.Version,
      Location=new Point(135,80), Size=new Size(480,25), ForeColor=Color.FromArgb(88,108,136) };
     Controls.Add(subtitle);
     description.Text="Téléchargez le logiciel complet, puis activez-le avec votre licence Lanlenia.\nL'installation ne demande pas de droits administrateur.";
